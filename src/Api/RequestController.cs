@@ -218,6 +218,108 @@ public sealed class RequestController : ControllerBase
     }
 
     /// <summary>
+    /// Submits a request for a TMDB title or a custom one.
+    /// </summary>
+    /// <param name="body">The request.</param>
+    /// <param name="cancellationToken">Cancellation token.</param>
+    /// <returns>The stored request.</returns>
+    [HttpPost]
+    public async Task<ActionResult<MediaRequest>> Create([FromBody] CreateRequestDto body, CancellationToken cancellationToken)
+    {
+        var userId = GetUserId();
+        if (userId == Guid.Empty)
+        {
+            return Unauthorized(new { message = "You must be signed in." });
+        }
+
+        var config = GetConfig();
+        if (!config.EnableRequestSubmission)
+        {
+            return StatusCode(StatusCodes.Status403Forbidden, new { message = "Request submission is disabled." });
+        }
+
+        var mediaType = NormalizeMediaType(body.MediaType);
+        if (mediaType == null)
+        {
+            return BadRequest(new { message = "mediaType must be movie or tv." });
+        }
+
+        var existing = await _store.GetAllAsync(cancellationToken).ConfigureAwait(false);
+        var request = new MediaRequest
+        {
+            Id = Guid.NewGuid(),
+            RequestedByUserId = userId,
+            RequestedByUserName = _userManager.GetUserById(userId)?.Username ?? string.Empty,
+            IsCustom = body.IsCustom,
+            MediaType = mediaType,
+            Notes = string.IsNullOrWhiteSpace(body.Notes) ? null : body.Notes.Trim(),
+            Status = RequestStatus.Pending,
+            CreatedAtUtc = DateTime.UtcNow
+        };
+
+        if (body.IsCustom)
+        {
+            if (string.IsNullOrWhiteSpace(body.Title))
+            {
+                return BadRequest(new { message = "Title is required." });
+            }
+
+            request.Title = body.Title.Trim();
+            request.Year = body.Year;
+            if (HasCustomDuplicate(existing, userId, mediaType, request.Title, request.Year))
+            {
+                return Conflict(new { message = "You have already requested this title." });
+            }
+        }
+        else
+        {
+            if (body.TmdbId <= 0)
+            {
+                return BadRequest(new { message = "tmdbId must be positive." });
+            }
+
+            TmdbMediaDetail? detail;
+            try
+            {
+                detail = await _tmdbClient.GetDetailsAsync(mediaType, body.TmdbId, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or TaskCanceledException)
+            {
+                _logger.LogWarning(ex, "TMDB detail failed for {Type}/{TmdbId}", mediaType, body.TmdbId);
+                return StatusCode(StatusCodes.Status502BadGateway, new { message = ex.Message });
+            }
+
+            if (detail == null)
+            {
+                return NotFound(new { message = "TMDB title not found." });
+            }
+
+            // Movies, and shows when season selection is off, are requested whole.
+            request.AllSeasons = mediaType == "movie" || !config.AllowSeasonSelection || body.AllSeasons;
+            if (!request.AllSeasons)
+            {
+                if (body.Seasons is not { Count: > 0 })
+                {
+                    return BadRequest(new { message = "Select at least one season." });
+                }
+
+                request.Seasons = body.Seasons;
+            }
+
+            request.TmdbId = body.TmdbId;
+            request.Title = detail.Title;
+            request.Year = detail.Year;
+            if (HasDuplicate(existing, userId, mediaType, request.TmdbId, request.AllSeasons, request.Seasons))
+            {
+                return Conflict(new { message = "You have already requested this title." });
+            }
+        }
+
+        await _store.AddAsync(request, cancellationToken).ConfigureAwait(false);
+        return Ok(request);
+    }
+
+    /// <summary>
     /// Approves a request (administrators only).
     /// </summary>
     /// <param name="id">Request id.</param>
