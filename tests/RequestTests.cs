@@ -1,0 +1,99 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+
+namespace Jellyfin.Plugin.Request.Tests;
+
+public sealed class RequestTests
+{
+    [Fact]
+    public async Task Status_TellsAnonymousFromAdministrator()
+    {
+        using var server = new StandInServer();
+        var anonymous = await server.As(null).GetAsync("/Requests/Status").Json();
+        Assert.False(anonymous.GetProperty("isAuthenticated").GetBoolean());
+        Assert.False(anonymous.GetProperty("isConfigured").GetBoolean());
+        await server.Configure();
+        var admin = await server.As("admin").GetAsync("/Requests/Status").Json();
+        Assert.True(admin.GetProperty("isAdmin").GetBoolean());
+        Assert.True(admin.GetProperty("isConfigured").GetBoolean());
+        Assert.True(admin.GetProperty("requestSubmissionEnabled").GetBoolean());
+    }
+
+    [Fact]
+    public async Task CustomRequest_IsListedForItsOwnerAndTheAdministratorOnly()
+    {
+        using var server = new StandInServer();
+        var custom = new { IsCustom = true, MediaType = "Movie", Title = " Obscure Film ", Year = 1971 };
+        await server.As("alice").PostAsJsonAsync("/Requests", custom).Json(403);
+        await server.Configure();
+        var created = await server.As("alice").PostAsJsonAsync("/Requests", custom).Json();
+        Assert.Equal("Obscure Film", created.GetProperty("Title").GetString());
+        Assert.Equal("Pending", created.GetProperty("Status").GetString());
+
+        Assert.Single((await server.As("alice").GetAsync("/Requests").Json()).EnumerateArray());
+        Assert.Empty((await server.As("bob").GetAsync("/Requests").Json()).EnumerateArray());
+        var all = await server.As("admin").GetAsync("/Requests").Json();
+        Assert.Equal("alice", all[0].GetProperty("RequestedByUserName").GetString());
+        await server.As(null).GetAsync("/Requests").Json(401);
+    }
+
+    [Fact]
+    public async Task CustomRequest_RejectsAnEmptyTitleAndARepeat()
+    {
+        using var server = new StandInServer();
+        await server.Configure();
+        var alice = server.As("alice");
+        await alice.PostAsJsonAsync("/Requests", new { IsCustom = true, MediaType = "tv", Title = "  " }).Json(400);
+        await alice.PostAsJsonAsync("/Requests", new { IsCustom = true, MediaType = "show", Title = "Old Show" }).Json();
+        var repeat = await alice.PostAsJsonAsync("/Requests", new { IsCustom = true, MediaType = "tv", Title = "old show", Year = 1990 }).Json(409);
+        Assert.Contains("already", repeat.GetProperty("message").GetString());
+        await server.As("bob").PostAsJsonAsync("/Requests", new { IsCustom = true, MediaType = "tv", Title = "Old Show" }).Json();
+    }
+
+    [Fact]
+    public async Task StatusChanges_AreForAdministratorsAndKeepTheLastNote()
+    {
+        using var server = new StandInServer();
+        await server.Configure();
+        var id = (await server.As("alice").PostAsJsonAsync("/Requests", new { IsCustom = true, MediaType = "movie", Title = "A" }).Json()).GetProperty("Id");
+        await server.As("alice").PostAsJsonAsync($"/Requests/{id}/approve", new { AdminNote = "mine" }).Json(403);
+        var approved = await server.As("admin").PostAsJsonAsync($"/Requests/{id}/approve", new { AdminNote = " Soon " }).Json();
+        Assert.Equal("Soon", approved.GetProperty("AdminNote").GetString());
+        var fulfilled = await server.As("admin").PostAsJsonAsync($"/Requests/{id}/fulfill", new { AdminNote = " " }).Json();
+        Assert.Equal("Fulfilled", fulfilled.GetProperty("Status").GetString());
+        Assert.Equal("Soon", fulfilled.GetProperty("AdminNote").GetString());
+        var mine = await server.As("alice").GetAsync("/Requests").Json();
+        Assert.Equal("Soon", mine[0].GetProperty("AdminNote").GetString());
+    }
+
+    [Fact]
+    public async Task Delete_LetsTheOwnerCancelOnlyAPendingRequest()
+    {
+        using var server = new StandInServer();
+        await server.Configure();
+        var alice = server.As("alice");
+        var first = (await alice.PostAsJsonAsync("/Requests", new { IsCustom = true, MediaType = "movie", Title = "A" }).Json()).GetProperty("Id");
+        var second = (await alice.PostAsJsonAsync("/Requests", new { IsCustom = true, MediaType = "movie", Title = "B" }).Json()).GetProperty("Id");
+        await server.As("bob").DeleteAsync($"/Requests/{first}").Json(403);
+        await alice.DeleteAsync($"/Requests/{first}").Json(204);
+        await server.As("admin").PostAsJsonAsync($"/Requests/{second}/approve", new { }).Json();
+        await alice.DeleteAsync($"/Requests/{second}").Json(403);
+        await server.As("admin").DeleteAsync($"/Requests/{second}").Json(204);
+        Assert.Empty((await alice.GetAsync("/Requests").Json()).EnumerateArray());
+    }
+
+    [Fact]
+    public async Task TransformIndexHtml_InjectsTheLoaderOnce()
+    {
+        using var server = new StandInServer();
+        var page = "<html><body><p>x</p></body></html>";
+        for (var i = 0; i < 2; i++)
+        {
+            var response = await server.As(null).PostAsJsonAsync("/Requests/TransformIndexHtml", new { Contents = page });
+            page = await response.Content.ReadAsStringAsync();
+        }
+
+        Assert.Single(page.Split("nav-loader.js")[1..]);
+        Assert.EndsWith("</body></html>", page);
+    }
+}
