@@ -96,4 +96,101 @@ public sealed class RequestTests
         Assert.Single(page.Split("nav-loader.js")[1..]);
         Assert.EndsWith("</body></html>", page);
     }
+
+    [Fact]
+    public async Task Search_MapsTmdbResultsAndLeavesOutPeople()
+    {
+        using var server = new StandInServer();
+        await server.Configure();
+        var alice = server.As("alice");
+        var multi = await alice.GetAsync("/Requests/Search?query=MATRIX").Json();
+        Assert.Equal(
+            ["movie 603 1999 The Matrix", "movie 604 2003 The Matrix Reloaded", "tv 1399 2020 The Matrix Chronicles"],
+            multi.EnumerateArray().Select(item => $"{item.GetProperty("MediaType")} {item.GetProperty("TmdbId")} {item.GetProperty("Year")} {item.GetProperty("Title")}"));
+        var tv = await alice.GetAsync("/Requests/Search?query=matrix&type=Series").Json();
+        Assert.Equal("tv", tv.EnumerateArray().Single().GetProperty("MediaType").GetString());
+        await alice.GetAsync("/Requests/Search?query=%20").Json(400);
+        await alice.GetAsync("/Requests/Search?query=matrix&type=anime").Json(400);
+    }
+
+    [Fact]
+    public async Task Media_GivesDetailsWithSeasons()
+    {
+        using var server = new StandInServer();
+        await server.Configure();
+        var alice = server.As("alice");
+        var show = await alice.GetAsync("/Requests/Media/show/1396").Json();
+        Assert.Equal("Breaking Bad", show.GetProperty("Title").GetString());
+        Assert.Equal([1, 2, 3], show.GetProperty("Seasons").EnumerateArray().Select(season => season.GetInt32()));
+        await alice.GetAsync("/Requests/Media/movie/1396").Json(404);
+        await alice.GetAsync("/Requests/Media/multi/603").Json(400);
+        await alice.GetAsync("/Requests/Media/movie/0").Json(400);
+    }
+
+    [Fact]
+    public async Task Tmdb_WithoutTheRightKey_Gives502()
+    {
+        using var server = new StandInServer();
+        await server.Configure(tmdbApiKey: " ");
+        var error = await server.As("alice").GetAsync("/Requests/Media/movie/603").Json(502);
+        Assert.Contains("API key", error.GetProperty("message").GetString());
+        await server.Configure(tmdbApiKey: "wrong-key");
+        await server.As("alice").GetAsync("/Requests/Search?query=matrix").Json(502);
+    }
+
+    [Fact]
+    public async Task TmdbRequest_StoresTmdbsTitleAndRefusesOverlaps()
+    {
+        using var server = new StandInServer();
+        await server.Configure();
+        var alice = server.As("alice");
+        Task<JsonElement> Submit(object body, int status = 200) => alice.PostAsJsonAsync("/Requests", body).Json(status);
+        var show = await Submit(new { MediaType = "tv", TmdbId = 1396, AllSeasons = false, Seasons = new[] { 1, 2 } });
+        Assert.Equal("Breaking Bad 2008", $"{show.GetProperty("Title")} {show.GetProperty("Year")}");
+        await Submit(new { MediaType = "tv", TmdbId = 1396, AllSeasons = false, Seasons = new[] { 2 } }, 409);
+        await Submit(new { MediaType = "tv", TmdbId = 1396, AllSeasons = false, Seasons = new[] { 3 } });
+        await Submit(new { MediaType = "tv", TmdbId = 1396, AllSeasons = false }, 400);
+        await Submit(new { MediaType = "movie", TmdbId = 603 });
+        await Submit(new { MediaType = "movie", TmdbId = 603 }, 409);
+        await Submit(new { MediaType = "movie", TmdbId = 999 }, 404);
+        await server.Configure(seasons: false);
+        var whole = await Submit(new { MediaType = "tv", TmdbId = 1399, AllSeasons = false, Seasons = new[] { 1 } });
+        Assert.True(whole.GetProperty("AllSeasons").GetBoolean());
+        Assert.Equal(JsonValueKind.Null, whole.GetProperty("Seasons").ValueKind);
+    }
+
+    [Fact]
+    public async Task PageAndAssets_AreServed()
+    {
+        using var server = new StandInServer();
+        var client = server.As(null);
+        Assert.Contains("/Requests/Assets/request.js", await client.GetStringAsync("/Requests/Page"));
+        foreach (var name in new[] { "request.js", "request.css", "nav-loader.js" })
+        {
+            Assert.NotEmpty(await client.GetStringAsync("/Requests/Assets/" + name));
+        }
+
+        await client.GetAsync("/Requests/Assets/configPage.html").Json(404);
+    }
+
+    [Fact]
+    public async Task NavLoader_IsPatchedOnDiskOnce_OrServedThroughFileTransformation()
+    {
+        string dataDir;
+        using (var server = new StandInServer())
+        {
+            dataDir = server.DataDir;
+        }
+
+        using (new StandInServer(dataDir))
+        {
+        }
+
+        Assert.Single(File.ReadAllText(Path.Combine(dataDir, "WebPath", "index.html")).Split("nav-loader.js")[1..]);
+
+        using var withFileTransformation = new StandInServer(fileTransformation: true);
+        var served = await withFileTransformation.As(null).GetStringAsync("/web/index.html");
+        Assert.Single(served.Split("nav-loader.js")[1..]);
+        Assert.DoesNotContain("nav-loader.js", File.ReadAllText(Path.Combine(withFileTransformation.DataDir, "WebPath", "index.html")));
+    }
 }

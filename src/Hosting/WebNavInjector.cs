@@ -80,9 +80,11 @@ public sealed class WebNavInjector : IHostedService
     /// <inheritdoc />
     public Task StopAsync(CancellationToken cancellationToken)
     {
-        // The token source is null when registration succeeded at startup.
+        // The token source is null when registration succeeded at startup, or after a first stop:
+        // a host may stop its services twice (ASP.NET Core's test host does).
         _retryCts?.Cancel();
         _retryCts?.Dispose();
+        _retryCts = null;
         return Task.CompletedTask;
     }
 

@@ -19,7 +19,7 @@ public static class PluginInterface
     /// </summary>
     public static void RegisterTransformation(JObject payload)
     {
-        Registrations[payload.Value<string>("id")!] = payload;
+        Registrations[payload["id"]!.ToString()] = payload;
     }
 
     /// <summary>
