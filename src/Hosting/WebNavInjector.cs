@@ -81,10 +81,10 @@ public sealed class WebNavInjector : IHostedService
     public Task StopAsync(CancellationToken cancellationToken)
     {
         // The token source is null when registration succeeded at startup, or after a first stop:
-        // a host may stop its services twice (ASP.NET Core's test host does).
-        _retryCts?.Cancel();
-        _retryCts?.Dispose();
-        _retryCts = null;
+        // a host may stop its services twice at once (ASP.NET Core's test host does).
+        var retryCts = Interlocked.Exchange(ref _retryCts, null);
+        retryCts?.Cancel();
+        retryCts?.Dispose();
         return Task.CompletedTask;
     }
 
