@@ -16,7 +16,7 @@ public sealed class StandInServer : WebApplicationFactory<Program>
 
     public StandInServer(string? dataDir = null, bool fileTransformation = false)
     {
-        DataDir = dataDir ?? Directory.CreateTempSubdirectory().FullName;
+        DataDir = dataDir ?? Path.Combine(AppContext.BaseDirectory, "data", Guid.NewGuid().ToString());
         _fileTransformation = fileTransformation;
         UseKestrel(0);
         StartServer();
