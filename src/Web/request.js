@@ -92,7 +92,7 @@
         button(row, 'Request', function () {
             if (item.MediaType !== 'tv' || !status.allowSeasonSelection) {
                 submit({ TmdbId: item.TmdbId, MediaType: item.MediaType });
-            } else if (row.childElementCount < 4) {
+            } else if (!row.querySelector('label')) {
                 api('GET', '/Requests/Media/tv/' + item.TmdbId).then(function (detail) { chooseSeasons(row, item, detail.Seasons); }, fail);
             }
         });
