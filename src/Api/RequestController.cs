@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Reflection;
 using System.Security.Claims;
 using System.Threading;
 using System.Threading.Tasks;
 using Jellyfin.Data;
+using Jellyfin.Database.Implementations.Enums;
 using MediaBrowser.Controller.Library;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -91,7 +91,7 @@ public sealed class RequestController : ControllerBase
     public ContentResult TransformIndexHtml([FromBody] IndexHtmlPatchPayload? payload)
     {
         // A missing body or missing Contents is passed on as an empty string.
-        var contents = Hosting.WebNavInjector.InjectHtml(payload?.Contents ?? string.Empty);
+        var contents = WebNavInjector.InjectHtml(payload?.Contents ?? string.Empty);
         return Content(contents, "text/html; charset=utf-8");
     }
 
@@ -537,7 +537,7 @@ public sealed class RequestController : ControllerBase
     {
         // An id with no matching Jellyfin user counts as non-administrator.
         var user = _userManager.GetUserById(userId);
-        return user is not null && user.HasPermission(global::Jellyfin.Database.Implementations.Enums.PermissionKind.IsAdministrator);
+        return user is not null && user.HasPermission(PermissionKind.IsAdministrator);
     }
 
     private static string? NormalizeMediaType(string? value)
