@@ -218,8 +218,7 @@ public sealed class WebNavInjector : IHostedService
             return;
         }
 
-        var migrated = InjectHtml(html);
-        File.WriteAllText(indexPath, migrated);
+        File.WriteAllText(indexPath, InjectHtml(html));
         _logger.LogInformation("Injected Request nav loader into {Path}", indexPath);
     }
 
